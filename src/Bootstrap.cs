@@ -156,7 +156,8 @@ namespace GarbeLia.MITAREL
                         }
                     }
                 }
-                catch { }
+                // A failed unpack removes index.html, so the next launch unpacks again.
+                catch { try { File.Delete(extractMarker); } catch { } }
             }
         }
 

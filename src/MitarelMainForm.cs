@@ -334,12 +334,13 @@ namespace GarbeLia.MITAREL
                 };
 
                 // Fires for every navigation, successful or not. In self-test, the first
-                // completion runs the check, which then closes the form.
+                // completion not cancelled by a later navigation runs the check, which then closes
+                // the form.
                 core.NavigationCompleted += async (_, e) =>
                 {
                     progressStrip.Visible = false;
                     UpdateLocationPill();
-                    if (selfTest)
+                    if (selfTest && e.WebErrorStatus != CoreWebView2WebErrorStatus.OperationCanceled)
                     {
                         await RunAutomatedSelfTestAsync(e.IsSuccess);
                     }

@@ -5,7 +5,8 @@
  * gets a fresh Jint engine with window, document.title, document.getElementById(id).innerHTML,
  * window.chrome.webview.postMessage and window.open, and runs the document-created scripts and
  * then the page's inline scripts. Navigation events are raised on the UI thread after Navigate
- * returns.
+ * returns; a navigation overtaken by a later one completes with IsSuccess false and
+ * WebErrorStatus OperationCanceled.
  */
 using System;
 using System.Collections.Generic;
@@ -24,6 +25,8 @@ namespace Microsoft.Web.WebView2.Core
 
     public enum CoreWebView2CapturePreviewImageFormat { Png }
 
+    public enum CoreWebView2WebErrorStatus { Unknown, OperationCanceled }
+
     public class CoreWebView2Settings
     {
         public bool IsScriptEnabled { get; set; }
@@ -36,9 +39,14 @@ namespace Microsoft.Web.WebView2.Core
 
     public class CoreWebView2NavigationCompletedEventArgs : EventArgs
     {
-        internal CoreWebView2NavigationCompletedEventArgs(bool isSuccess) { IsSuccess = isSuccess; }
+        internal CoreWebView2NavigationCompletedEventArgs(bool isSuccess, CoreWebView2WebErrorStatus webErrorStatus)
+        {
+            IsSuccess = isSuccess;
+            WebErrorStatus = webErrorStatus;
+        }
 
         public bool IsSuccess { get; }
+        public CoreWebView2WebErrorStatus WebErrorStatus { get; }
     }
 
     public class CoreWebView2NewWindowRequestedEventArgs : EventArgs
@@ -65,6 +73,7 @@ namespace Microsoft.Web.WebView2.Core
         private readonly List<string> documentCreatedScripts = new List<string>();
         private readonly List<string> history = new List<string>();
         private int historyIndex = -1;
+        private int navigationCount;
         private Engine engine = new Engine();
 
         internal CoreWebView2(WinForms.WebView2 owner) { this.owner = owner; }
@@ -129,17 +138,23 @@ namespace Microsoft.Web.WebView2.Core
 
         private void Load(string uri)
         {
+            int navigation = ++navigationCount;
             Post(() =>
             {
                 NavigationStarting?.Invoke(this, EventArgs.Empty);
                 Post(() =>
                 {
+                    if (navigation != navigationCount)
+                    {
+                        NavigationCompleted?.Invoke(this, new CoreWebView2NavigationCompletedEventArgs(false, CoreWebView2WebErrorStatus.OperationCanceled));
+                        return;
+                    }
                     string path = MappedFile(uri);
                     LoadFailed = path == null || !File.Exists(path);
                     Source = uri;
                     RunDocument(LoadFailed ? "" : File.ReadAllText(path));
                     owner.Invalidate();
-                    NavigationCompleted?.Invoke(this, new CoreWebView2NavigationCompletedEventArgs(!LoadFailed));
+                    NavigationCompleted?.Invoke(this, new CoreWebView2NavigationCompletedEventArgs(!LoadFailed, CoreWebView2WebErrorStatus.Unknown));
                 });
             });
         }

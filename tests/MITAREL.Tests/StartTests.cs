@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using System.IO;
+using System.Reflection;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -48,6 +49,14 @@ namespace GarbeLia.MITAREL.Tests
 
             // A web_bundle.zip that differs from the embedded one is written again and unpacked over the page.
             File.WriteAllText(Path.Combine(Path.GetDirectoryName(index), "web_bundle.zip"), "an older bundle");
+            Assert.Equal(0, RunMitarel(home, shot, out output));
+
+            // An unpack that fails part way, here on a page held open for reading, drops the page, so the next launch unpacks again.
+            File.WriteAllText(index, "<html><body>No root</body></html>");
+            File.WriteAllText(Path.Combine(Path.GetDirectoryName(index), "web_bundle.zip"), "an older bundle");
+            Bootstrap.RuntimeDir = Path.GetDirectoryName(index);
+            using (new FileStream(index, FileMode.Open, FileAccess.Read, FileShare.Read | FileShare.Delete))
+                typeof(Bootstrap).GetMethod("ExtractNativeAndWebAssets", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null);
             Assert.Equal(0, RunMitarel(home, shot, out output));
         }
     }
