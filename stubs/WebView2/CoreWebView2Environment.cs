@@ -1,7 +1,7 @@
 /*
  * Stand-in for WebView2 (the Edge browser runtime, Windows only): the environment that the real
- * runtime starts a browser process for. Here it only records the loader folder and makes sure the
- * user data folder exists; no browser process is started.
+ * runtime starts a browser process for. Here it only makes sure the user data folder exists; there
+ * is no loader to find and no browser process is started.
  */
 using System.IO;
 using System.Threading.Tasks;
@@ -10,14 +10,9 @@ namespace Microsoft.Web.WebView2.Core
 {
     public sealed class CoreWebView2Environment
     {
-        private static string loaderDllFolderPath;
-
         private CoreWebView2Environment() { }
 
-        public static void SetLoaderDllFolderPath(string folderPath)
-        {
-            loaderDllFolderPath = folderPath;
-        }
+        public static void SetLoaderDllFolderPath(string folderPath) { }
 
         public static Task<CoreWebView2Environment> CreateAsync(string browserExecutableFolder = null, string userDataFolder = null, CoreWebView2EnvironmentOptions options = null)
         {

@@ -34,7 +34,9 @@ namespace GarbeLia.MITAREL.Tests
         {
             string home = Path.Combine(Path.GetTempPath(), "mitarel-start-" + Path.GetRandomFileName());
             string shot = Path.Combine(home, "shots", "shot.png");
-            string index = Path.Combine(home, "GarbeLia", "MITAREL", "runtime-v5.0.0", "index.html");
+            string runtime = Path.Combine(home, "GarbeLia", "MITAREL", "runtime-v5.0.0");
+            string index = Path.Combine(runtime, "index.html");
+            string bundle = Path.Combine(runtime, "web_bundle.zip");
 
             Assert.Equal(0, RunMitarel(home, shot, out string output));
             Assert.Contains("SELFTEST_NAV=True", output);
@@ -48,13 +50,13 @@ namespace GarbeLia.MITAREL.Tests
             Assert.Contains("\\\"ok\\\":null", output);
 
             // A web_bundle.zip that differs from the embedded one is written again and unpacked over the page.
-            File.WriteAllText(Path.Combine(Path.GetDirectoryName(index), "web_bundle.zip"), "an older bundle");
+            File.WriteAllText(bundle, "an older bundle");
             Assert.Equal(0, RunMitarel(home, shot, out output));
 
             // An unpack that fails part way, here on a page held open for reading, drops the page, so the next launch unpacks again.
             File.WriteAllText(index, "<html><body>No root</body></html>");
-            File.WriteAllText(Path.Combine(Path.GetDirectoryName(index), "web_bundle.zip"), "an older bundle");
-            Bootstrap.RuntimeDir = Path.GetDirectoryName(index);
+            File.WriteAllText(bundle, "an older bundle");
+            Bootstrap.RuntimeDir = runtime;
             using (new FileStream(index, FileMode.Open, FileAccess.Read, FileShare.Read | FileShare.Delete))
                 typeof(Bootstrap).GetMethod("ExtractNativeAndWebAssets", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null);
             Assert.Equal(0, RunMitarel(home, shot, out output));
