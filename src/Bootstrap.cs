@@ -8,7 +8,6 @@
  * the process exit code.
  */
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
 using System.Runtime.InteropServices;
@@ -78,14 +77,14 @@ namespace GarbeLia.MITAREL
             }
 
             // Single instance mutex & pipe forwarding
-            System.Threading.Mutex mutex = null;
+            Mutex mutex = null;
             // Self-test runs skip the mutex, so they never forward to or block on a running copy.
             if (!selfTest)
             {
                 bool isNew;
                 // Requested as initially owned; isNew is false when another process already
                 // created this name, and that process keeps ownership.
-                mutex = new System.Threading.Mutex(true, "Local\\GarbeLia_MITAREL_SingleInstance_v5", out isNew);
+                mutex = new Mutex(true, "Local\\GarbeLia_MITAREL_SingleInstance_v5", out isNew);
                 if (!isNew)
                 {
                     ForwardToExistingInstance(initialUri ?? "mitarel://cockpit");
@@ -135,7 +134,7 @@ namespace GarbeLia.MITAREL
             {
                 try
                 {
-                    using (var zip = System.IO.Compression.ZipFile.OpenRead(zipPath))
+                    using (var zip = ZipFile.OpenRead(zipPath))
                     {
                         foreach (var entry in zip.Entries)
                         {
