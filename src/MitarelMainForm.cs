@@ -221,35 +221,35 @@ namespace GarbeLia.MITAREL
         /// </summary>
         private void LayoutTopBar()
         {
-            int bh = 7;
-            int ih = 30;
-            int g = 6;
+            int itemTop = 7;
+            int itemHeight = 30;
+            int gap = 6;
             int leftX = 10;
 
-            cockpitBtn.SetBounds(leftX, bh, cockpitBtn.Width, ih);
-            leftX = cockpitBtn.Right + g;
-            backBtn.SetBounds(leftX, bh, backBtn.Width, ih);
+            cockpitBtn.SetBounds(leftX, itemTop, cockpitBtn.Width, itemHeight);
+            leftX = cockpitBtn.Right + gap;
+            backBtn.SetBounds(leftX, itemTop, backBtn.Width, itemHeight);
             leftX = backBtn.Right + 4;
-            fwdBtn.SetBounds(leftX, bh, fwdBtn.Width, ih);
+            fwdBtn.SetBounds(leftX, itemTop, fwdBtn.Width, itemHeight);
             leftX = fwdBtn.Right + 4;
-            reloadBtn.SetBounds(leftX, bh, reloadBtn.Width, ih);
-            leftX = reloadBtn.Right + g + 2;
+            reloadBtn.SetBounds(leftX, itemTop, reloadBtn.Width, itemHeight);
+            leftX = reloadBtn.Right + gap + 2;
 
             int rightX = topBar.ClientSize.Width - 10;
-            fullScreenBtn.SetBounds(rightX - fullScreenBtn.Width, bh, fullScreenBtn.Width, ih);
-            rightX = fullScreenBtn.Left - g;
-            browserBtn.SetBounds(rightX - browserBtn.Width, bh, browserBtn.Width, ih);
-            rightX = browserBtn.Left - g;
-            libesBtn.SetBounds(rightX - libesBtn.Width, bh, libesBtn.Width, ih);
-            rightX = libesBtn.Left - g;
-            justiceBtn.SetBounds(rightX - justiceBtn.Width, bh, justiceBtn.Width, ih);
-            rightX = justiceBtn.Left - g;
-            liveCloudBtn.SetBounds(rightX - liveCloudBtn.Width, bh, liveCloudBtn.Width, ih);
-            rightX = liveCloudBtn.Left - g - 2;
+            fullScreenBtn.SetBounds(rightX - fullScreenBtn.Width, itemTop, fullScreenBtn.Width, itemHeight);
+            rightX = fullScreenBtn.Left - gap;
+            browserBtn.SetBounds(rightX - browserBtn.Width, itemTop, browserBtn.Width, itemHeight);
+            rightX = browserBtn.Left - gap;
+            libesBtn.SetBounds(rightX - libesBtn.Width, itemTop, libesBtn.Width, itemHeight);
+            rightX = libesBtn.Left - gap;
+            justiceBtn.SetBounds(rightX - justiceBtn.Width, itemTop, justiceBtn.Width, itemHeight);
+            rightX = justiceBtn.Left - gap;
+            liveCloudBtn.SetBounds(rightX - liveCloudBtn.Width, itemTop, liveCloudBtn.Width, itemHeight);
+            rightX = liveCloudBtn.Left - gap - 2;
 
             // The label never gets narrower than 140 pixels, whatever the gap.
             int pillWidth = Math.Max(140, rightX - leftX);
-            locationPill.SetBounds(leftX, bh, pillWidth, ih);
+            locationPill.SetBounds(leftX, itemTop, pillWidth, itemHeight);
         }
 
         /// <summary>
@@ -458,9 +458,9 @@ namespace GarbeLia.MITAREL
                     var urlStart = raw.IndexOf("\"url\":\"", StringComparison.Ordinal);
                     if (urlStart >= 0)
                     {
-                        var s = urlStart + 7;
-                        var end = raw.IndexOf('"', s);
-                        if (end > s) SafeStartExternal(raw.Substring(s, end - s));
+                        var valueStart = urlStart + 7;
+                        var end = raw.IndexOf('"', valueStart);
+                        if (end > valueStart) SafeStartExternal(raw.Substring(valueStart, end - valueStart));
                     }
                 }
             }
