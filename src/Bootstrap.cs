@@ -197,8 +197,7 @@ namespace GarbeLia.MITAREL
         /// </summary>
         private static Assembly OnResolveEmbeddedAssembly(object sender, ResolveEventArgs args)
         {
-            var nameObj = new AssemblyName(args.Name);
-            string resName = nameObj.Name + ".dll";
+            string resName = new AssemblyName(args.Name).Name + ".dll";
             using (Stream s = Assembly.GetExecutingAssembly().GetManifestResourceStream(resName))
             {
                 if (s == null) return null;

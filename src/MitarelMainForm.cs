@@ -372,7 +372,7 @@ namespace GarbeLia.MITAREL
                 // not block on a message box.
                 if (selfTest)
                 {
-                    Console.Error.WriteLine("SELFTEST_ERROR: " + ex.ToString());
+                    Console.Error.WriteLine("SELFTEST_ERROR: " + ex);
                     ExitCode = 2;
                     Close();
                 }
