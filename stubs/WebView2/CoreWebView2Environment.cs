@@ -21,13 +21,9 @@ namespace Microsoft.Web.WebView2.Core
         }
     }
 
+    /// <summary>The browser arguments have no browser process to reach, so they are not kept.</summary>
     public class CoreWebView2EnvironmentOptions
     {
-        public CoreWebView2EnvironmentOptions(string additionalBrowserArguments = null)
-        {
-            AdditionalBrowserArguments = additionalBrowserArguments;
-        }
-
-        public string AdditionalBrowserArguments { get; }
+        public CoreWebView2EnvironmentOptions(string additionalBrowserArguments = null) { }
     }
 }
